@@ -277,7 +277,7 @@ internal class ManHinhCaiDat : Form
         // before ZipArchive parses it.
         if (goi.Length < 4 || goi[0] != 0x50 || goi[1] != 0x4B) throw new Exception("Gói nhúng không phải tập tin nén hợp lệ.");
 
-        string goc = Path.GetFullPath(thuMuc).TrimEnd('\\') + "\\";
+        string goc = Path.GetFullPath(thuMuc).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(thuMuc);
         // Chi xoa thu muc CUA TOOL truoc khi chep ban moi.
         string[] thuMucTool = { "core", "web", "web_kd", "app" };
@@ -320,7 +320,7 @@ internal class ManHinhCaiDat : Form
                 // below.
                 string dich = Path.GetFullPath(Path.Combine(thuMuc, ten.Replace('/', '\\')));
                 // Entries whose resolved path falls outside the install folder are skipped rather
-                // than written. Because goc ends in a backslash, "D:\X" does not accept
+                // than written. Because goc ends in a separator, "D:\X" does not accept
                 // "D:\Xother\file".
                 if (!dich.StartsWith(goc, StringComparison.OrdinalIgnoreCase))
                     continue;
