@@ -1,4 +1,4 @@
 @echo off
 rem Stands in for the start of the installed tool, which is not part of this project.
-echo Media Support Tools
+echo The installed tool would start here.
 pause
