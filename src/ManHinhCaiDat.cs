@@ -460,16 +460,16 @@ internal class ManHinhCaiDat : Form
                 // Tao .lnk qua WScript (late-bind, khong can them tham chieu COM)
                 Type sh = Type.GetTypeFromProgID("WScript.Shell");
                 object o = Activator.CreateInstance(sh);
-                object shortcut = sh.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, o, new object[] { lnk });
+                object shortcut = sh.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, o, new object[] { lnk });
                 Type st = shortcut.GetType();
-                st.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { target });
-                st.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { thuMuc });
+                st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { target });
+                st.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcut, new object[] { thuMuc });
                 // 1 is the normal window style for a WScript shortcut.
-                st.InvokeMember("WindowStyle", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { 1 });
+                st.InvokeMember("WindowStyle", BindingFlags.SetProperty, null, shortcut, new object[] { 1 });
                 // ",0" selects the first icon in the file.
-                if (File.Exists(icon)) st.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { icon + ",0" });
-                st.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { TEN_TOOL });
-                st.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, shortcut, null);
+                if (File.Exists(icon)) st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, new object[] { icon + ",0" });
+                st.InvokeMember("Description", BindingFlags.SetProperty, null, shortcut, new object[] { TEN_TOOL });
+                st.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
             }
             catch { /* loi tat la phu, khong lam hong cai dat */ }
         }
