@@ -294,19 +294,19 @@ internal class ManHinhCaiDat : Form
         using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Read))
         {
             // Goi co tien to goc (thu muc boc ngoai) thi bo tien to do.
-            string tienDem = TienToGoc(zip);
+            string tienTo = TienToGoc(zip);
             foreach (ZipArchiveEntry e in zip.Entries)
             {
                 string ten = e.FullName.Replace('\\', '/');
                 // Directory entries are skipped. Folders are created from each file's path
                 // instead.
                 if (ten.EndsWith("/") || ten.Length == 0) continue;
-                if (tienDem.Length > 0)
+                if (tienTo.Length > 0)
                 {
                     // With a wrapper prefix, entries outside it are dropped, not copied to the
                     // root.
-                    if (!ten.StartsWith(tienDem)) continue;
-                    ten = ten.Substring(tienDem.Length);
+                    if (!ten.StartsWith(tienTo)) continue;
+                    ten = ten.Substring(tienTo.Length);
                 }
                 if (ten.Length == 0) continue;
                 string dauTien = ten.Split('/')[0].ToLowerInvariant();
