@@ -69,8 +69,7 @@ internal class ManHinhCaiDat : Form
         anhLogo = new PictureBox();
         anhLogo.SetBounds(24, 22, 56, 56);
         anhLogo.SizeMode = PictureBoxSizeMode.Zoom;
-        Image logo = LogoTuResource();
-        if (logo != null) anhLogo.Image = logo;
+        anhLogo.Image = LogoTuResource();
         Controls.Add(anhLogo);
         lblTen = new Label();
         lblTen.SetBounds(92, 26, 440, 28);
